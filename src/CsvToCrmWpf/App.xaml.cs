@@ -60,7 +60,7 @@ namespace CsvToCrmWpf
             Properties.Settings.Default.Save();
 
             var columnData = new ColumnData();
-            var output = columnData?.SaveJson(ColumnMapping, false);
+            columnData?.SaveJson(ColumnMapping, false);
         }
 
         public void Load()

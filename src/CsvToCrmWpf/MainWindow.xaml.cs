@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using ColumnData;
 using CRMservice.ciws.rest.Authenticators;
 using CRMservice.ciws.rest.Core;
 using CRMservice.ciws.rest.DataObjects;
