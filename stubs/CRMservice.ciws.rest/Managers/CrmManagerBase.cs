@@ -1,5 +1,5 @@
 // Stand-in for the CRM's client library (CRMservice.ciws.rest): searches and saves the
-// records of a module over the CRM's REST routes (see shared/crm-api.md).
+// records of a module over the CRM's REST routes (see README.md).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,8 @@ namespace CRMservice.ciws.rest.Managers
             {
                 var rendered = filter.Render(new RenderArgs<CrmObject>(
                     BsonSerializer.SerializerRegistry.GetSerializer<CrmObject>(), BsonSerializer.SerializerRegistry));
-                foreach (var element in Flatten(rendered))
+                // Eq and & of Eq on other fields: {field: value, ...}.
+                foreach (var element in rendered)
                 {
                     // The caller has URL-encoded the value already.
                     request.AddQueryParameter($"filter[{element.Name}]", element.Value.ToString(), false);
@@ -85,14 +86,6 @@ namespace CRMservice.ciws.rest.Managers
         private static string ModulePath(Module module)
         {
             return module == Module.Account ? "accounts" : module.ToString().ToLowerInvariant();
-        }
-
-        // Only Eq and & are used: {field: value} or {$and: [{...}, ...]}.
-        private static IEnumerable<BsonElement> Flatten(BsonDocument document)
-        {
-            return document.Elements.SelectMany(element => element.Name == "$and"
-                ? element.Value.AsBsonArray.SelectMany(part => Flatten(part.AsBsonDocument))
-                : new[] { element });
         }
 
         private static T ToCrmObject<T>(JToken record, Module module) where T : CrmObject, new()
