@@ -28,7 +28,7 @@ namespace CsvToCrmWpf.Tests
         public void SaveJson_ThenLoadJson_GivesTheMappingBack()
         {
             var columnData = new ColumnData();
-            var fileName = Path.Combine(Path.GetTempPath(), columnData.GetFileName(Mapping("contacts")));
+            var fileName = Path.Combine(Folders.ApplicationDataDirectory, columnData.GetFileName(Mapping("contacts")));
 
             columnData.SaveJson(Mapping("contacts"), fileName);
             var loaded = columnData.LoadJson(fileName);
@@ -54,7 +54,7 @@ namespace CsvToCrmWpf.Tests
         [Fact]
         public void LoadJson_OfAMissingFile_GivesNull()
         {
-            Assert.Null(new ColumnData().LoadJson(Path.Combine(Path.GetTempPath(), "no-such-mapping.json")));
+            Assert.Null(new ColumnData().LoadJson(Path.Combine(Folders.ApplicationDataDirectory, "no-such-mapping.json")));
         }
     }
 }
