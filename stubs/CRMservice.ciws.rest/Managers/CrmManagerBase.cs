@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CRMservice.ciws.rest.Core;
 using CRMservice.ciws.rest.DataObjects;
-using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Newtonsoft.Json;
