@@ -145,7 +145,8 @@ namespace CsvToCrmWpf
                         // If the parser cursor is at line less than RowIndex, we should read the contents without parsing, 
                         // i.e. parse until the line index has advanced to the correct point. This will save time in case of
                         // paused and resumed parsing, i.e. the file has been parsed partially already.
-                        if (csvTextFieldParser.LineNumber < csvFileInfo.RowIndex)
+                        // Row index -1: the parse was stopped after the last line, so every line was handled.
+                        if (csvFileInfo.RowIndex == -1 || csvTextFieldParser.LineNumber < csvFileInfo.RowIndex)
                         {
                             csvTextFieldParser.ReadLine();
                             alreadyParsed++;
@@ -172,7 +173,8 @@ namespace CsvToCrmWpf
                         if (!HandleDataRow(values, limitedRead))
                         {
                             // Add row index with uploading error to list
-                            var index = csvTextFieldParser.LineNumber - 1;
+                            // The parser's line number is -1 past the last line: -1 then stands for the last line.
+                            var index = csvTextFieldParser.LineNumber == -1 ? -1 : csvTextFieldParser.LineNumber - 1;
                             if (!indexesWithErrors.Contains(index))
                                 indexesWithErrors.Add(index);
 
@@ -264,7 +266,10 @@ namespace CsvToCrmWpf
             }
 
             PLog(100);
-            if (csvFileInfo.ParseResult != ParseResult.WithErrors)
+            // Stopped by the user: the parse was interrupted, not complete.
+            if (eventArgs.Cancel)
+                csvFileInfo.ParseResult = ParseResult.Interrupted;
+            else if (csvFileInfo.ParseResult != ParseResult.WithErrors)
             {
                 csvFileInfo.ParseResult = ParseResult.Ok;
                 WLog("Parsing file complete.");
@@ -671,7 +676,7 @@ namespace CsvToCrmWpf
                 case "datetime.created":
                     if (inputValue == null)
                         break;
-                    return resultValue == Helper.ConvertDatetimeCreatedString(inputValue);
+                    return resultValue == Helper.ConvertDatetimeCreatedString(inputValue, dateTimeMapping);
                 // Boolean to string:
                 case "bool":
                 case "boolean":
@@ -847,6 +852,7 @@ namespace CsvToCrmWpf
             CurrentFileInfo.FileStatus = FileStatus.Ok;
             CurrentFileInfo.RowIndex = 0;
             CurrentFileInfo.ParseResult = ParseResult.Null;
+            CurrentFileInfo.MalformedLines.Clear();
             var fileInfo = new FileInfo(filename);
             var fileSize = fileInfo.Length;
             CurrentFileInfo.FileSize = fileSize;
@@ -894,6 +900,13 @@ namespace CsvToCrmWpf
         //Worker is done, report on results.
         public void WorkReturned(object sender, RunWorkerCompletedEventArgs eventArgs)
         {
+            // The work threw: log it, the parse was interrupted.
+            if (eventArgs.Error != null)
+            {
+                Log("Exception while parsing file: " + eventArgs.Error.Message, LogEventLevel.Error);
+                CurrentFileInfo.ParseResult = ParseResult.Interrupted;
+            }
+
             // Access result using event args
             var result = CurrentFileInfo.ParseResult;
             if (CurrentFileInfo.CompletedParsing)
