@@ -603,7 +603,7 @@ namespace CsvToCrmWpf
                             throw new NullReferenceException("Could not read CheckBox object.");
                         if (keyCheckBox.IsChecked == true)
                         {
-                            fieldKeyName = matrixRow[2];
+                            fieldKeyName = fieldData.FieldName;
                             fieldData.MatchingField = true;
                         }
                         else
