@@ -283,17 +283,22 @@ namespace CsvToCrmWpf
 
             try
             {
-                using (var parser = new StreamReader(fileName, Encoding.UTF8, true))
+                // Without a byte order mark the reader stays UTF-8, and its strict decoder throws on other bytes (e.g. ANSI).
+                using (var parser = new StreamReader(fileName, new UTF8Encoding(true, true), true))
                 {
-                    parser.Peek();
+                    while (parser.ReadLine() != null) { }
                     var encoding = parser.CurrentEncoding;
-                    if (encoding.Equals(Encoding.UTF8))
+                    if (encoding.CodePage == Encoding.UTF8.CodePage)
                     {
                         return MainWindow.FileStatus.Ok;
                     }
 
                     message = "Detected encoding: " + encoding.WebName;
                 }
+            }
+            catch (DecoderFallbackException e)
+            {
+                message = "Not UTF-8: " + e.Message;
             }
             catch (Exception e)
             {
