@@ -42,10 +42,16 @@ namespace CsvToCrmWpf
             switch (logEventLevel)
             {
                 case Serilog.Events.LogEventLevel.Verbose:
+                    Log.Verbose(message);
+                    break;
                 case Serilog.Events.LogEventLevel.Debug:
+                    Log.Debug(message);
+                    break;
                 case Serilog.Events.LogEventLevel.Information:
-                case Serilog.Events.LogEventLevel.Warning:
                     Log.Information(message);
+                    break;
+                case Serilog.Events.LogEventLevel.Warning:
+                    Log.Warning(message);
                     break;
                 case Serilog.Events.LogEventLevel.Error:
                     Log.Error(message);
