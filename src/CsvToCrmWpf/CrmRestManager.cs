@@ -86,9 +86,9 @@ namespace CsvToCrmWpf
                     {
                         continue;
                     }
-                    var editableStringValue = schemaAttribute.Value["editable"];
-                    if (!(editableStringValue is bool editableValue && editableValue ||
-                          editableStringValue is string stringValue && Helper.StringToBool(stringValue)))
+                    var editableSetting = schemaAttribute.Value["editable"];
+                    if (!(editableSetting is bool editableValue && editableValue ||
+                          editableSetting is string stringValue && Helper.StringToBool(stringValue)))
                     {
                         continue;
                     }
@@ -194,9 +194,9 @@ namespace CsvToCrmWpf
                     {
                         continue;
                     }
-                    var editableStringValue = schemaAttribute.Value["editable"];
-                    if (!(editableStringValue is bool editableValue && !editableValue ||
-                          editableStringValue is string stringValue && !Helper.StringToBool(stringValue)))
+                    var editableSetting = schemaAttribute.Value["editable"];
+                    if (!(editableSetting is bool editableValue && !editableValue ||
+                          editableSetting is string stringValue && !Helper.StringToBool(stringValue)))
                     {
                         continue;
                     }

@@ -99,13 +99,13 @@ namespace CsvToCrmWpf
         /// <returns>Found <see cref="Grid"/> child element as an object</returns>
         private object GetGridObject<T>(string name, T objectType)
         {
-            foreach (var x in MappingGrid.Children)
-                if (x != null &&
-                    x.GetType().UnderlyingSystemType.AssemblyQualifiedName ==
+            foreach (var child in MappingGrid.Children)
+                if (child != null &&
+                    child.GetType().UnderlyingSystemType.AssemblyQualifiedName ==
                     objectType.GetType().AssemblyQualifiedName)
                     try
                     {
-                        if (CheckName(x, name)) return x;
+                        if (CheckName(child, name)) return child;
                     }
                     catch (Exception)
                     {
@@ -322,24 +322,24 @@ namespace CsvToCrmWpf
                 values.Remove("id");
             }
             // add normal import fields
-            var theseItems = values.Where(x => !x.Key.StartsWith("cf_"))
+            var importFieldLabels = values.Where(x => !x.Key.StartsWith("cf_"))
                 .Select(kvp => kvp.Value.Label)
                 .ToList();
-            theseItems.Sort();
-            returnValues.AddRange(theseItems.ToArray());
+            importFieldLabels.Sort();
+            returnValues.AddRange(importFieldLabels.ToArray());
             // add cf_ fields
-            var theseItems2 = values.Where(x => x.Key.StartsWith("cf_"))
+            var customFieldLabels = values.Where(x => x.Key.StartsWith("cf_"))
                 .Select(kvp => kvp.Value.Label)
                 .ToList();
-            theseItems2.Sort();
-            returnValues.AddRange(theseItems2.ToArray());
+            customFieldLabels.Sort();
+            returnValues.AddRange(customFieldLabels.ToArray());
             // add view values 
-            var theseItems3 = new Dictionary<string, CrmRestManager.SchemaAttributeProperties>(Config
+            var nonEditableFieldLabels = new Dictionary<string, CrmRestManager.SchemaAttributeProperties>(Config
                     .NonEditableSchemaAttributePropertiesMap)
                 .Select(kvp => kvp.Value.Label)
                 .ToList();
-            theseItems3.Sort();
-            returnValues.AddRange(theseItems3.ToArray());
+            nonEditableFieldLabels.Sort();
+            returnValues.AddRange(nonEditableFieldLabels.ToArray());
             return returnValues.ToArray();
         }
 
@@ -354,11 +354,11 @@ namespace CsvToCrmWpf
             {
                 if (GridColumns > 0)
                 {
-                    var x = (sbyte) (GridColumns - value);
-                    if (x <= 0)
+                    var difference = (sbyte) (GridColumns - value);
+                    if (difference <= 0)
                     {
                         var gridColDelegate = new VoidDelegate(AddColDefinitions);
-                        MappingGrid.Dispatcher.Invoke(gridColDelegate, (byte) Math.Abs(x));
+                        MappingGrid.Dispatcher.Invoke(gridColDelegate, (byte) Math.Abs(difference));
                     }
                 }
                 else
@@ -380,11 +380,11 @@ namespace CsvToCrmWpf
             {
                 if (GridRows > 0)
                 {
-                    var x = (sbyte) (GridRows - value);
-                    if (x <= 0)
+                    var difference = (sbyte) (GridRows - value);
+                    if (difference <= 0)
                     {
                         var gridRowDelegate = new VoidDelegate(AddRowDefinitions);
-                        MappingGrid.Dispatcher.Invoke(gridRowDelegate, (byte) Math.Abs(x));
+                        MappingGrid.Dispatcher.Invoke(gridRowDelegate, (byte) Math.Abs(difference));
                     }
                 }
                 else
@@ -445,7 +445,7 @@ namespace CsvToCrmWpf
             }
         }
 
-        private void WriteFieldToGrid(byte row, string typeString)
+        private void WriteFieldToGrid(byte row, string fieldName)
         {
             try
             {
@@ -453,7 +453,7 @@ namespace CsvToCrmWpf
                 TextBox fieldTextBox = (TextBox) fieldTextBoxObject ??
                                        throw new NullReferenceException(
                                            $"Could not find TextBox object for field of row {row}");
-                fieldTextBox.Text = typeString;
+                fieldTextBox.Text = fieldName;
             }
             catch (Exception e)
             {
@@ -680,16 +680,16 @@ namespace CsvToCrmWpf
             List<int> localParsedModuleToolIds = new List<int>();
             try
             {
-                List<string> raw = new List<string>();
-                foreach (var toolid in input.Split(new[] { ',' },
+                List<string> cleanedToolIds = new List<string>();
+                foreach (var toolIdText in input.Split(new[] { ',' },
                     StringSplitOptions.RemoveEmptyEntries))
-                    if (int.TryParse(toolid, out var rawToolid))
+                    if (int.TryParse(toolIdText, out var toolId))
                     {
-                        localParsedModuleToolIds.Add(rawToolid);
-                        raw.Add(rawToolid.ToString());
+                        localParsedModuleToolIds.Add(toolId);
+                        cleanedToolIds.Add(toolId.ToString());
                     }
 
-                ModuleToolsTextBox.Text = string.Join(",", raw);
+                ModuleToolsTextBox.Text = string.Join(",", cleanedToolIds);
                 ModuleToolsTextBox.Background = new SolidColorBrush(Colors.Khaki);
 
                 success = true;
@@ -943,11 +943,11 @@ namespace CsvToCrmWpf
                 {
                     var gridObject = GetGridObject($"CrmField{index}", new TextBox());
                     if (gridObject == null) throw new NullReferenceException($"Could not find TextBox object.");
-                    var cmbBox = (TextBox) gridObject;
+                    var crmTxtBox = (TextBox) gridObject;
 
-                    if (cmbBox.Text == fieldValue)
+                    if (crmTxtBox.Text == fieldValue)
                     {
-                        cmbBox.Background = new SolidColorBrush(Colors.LightYellow);
+                        crmTxtBox.Background = new SolidColorBrush(Colors.LightYellow);
                     }
                 }
                 catch (Exception)

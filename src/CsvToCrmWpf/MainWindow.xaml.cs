@@ -640,14 +640,14 @@ namespace CsvToCrmWpf
                 foreach (var fieldKvp in fieldsDictionary)
                 {
                     var key = fieldKvp.Key;
-                    var index = fieldKvp.Value;
+                    var fieldName = fieldKvp.Value;
                     // Ignore non-filled fields from input, confirm that there are matching fields in the CrmObject (for field value difference)
-                    if (!string.IsNullOrWhiteSpace(valuesDictionary[key]) && resultCrmObject.Fields.ContainsKey(index))
+                    if (!string.IsNullOrWhiteSpace(valuesDictionary[key]) && resultCrmObject.Fields.ContainsKey(fieldName))
                     {
                         // Validate the stored value with value/type when comparing it to the input
-                        if (!IsValidValue(typesDictionary[key], valuesDictionary[key], resultCrmObject.Fields[index]))
+                        if (!IsValidValue(typesDictionary[key], valuesDictionary[key], resultCrmObject.Fields[fieldName]))
                         {
-                            invalidFields.Add(index);
+                            invalidFields.Add(fieldName);
                         }
                     }
                 }

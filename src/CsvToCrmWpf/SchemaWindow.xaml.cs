@@ -17,10 +17,10 @@ namespace CsvToCrmWpf
         public SchemaWindow()
         {
             InitializeComponent();
-            Loaded += SettingsWindow_Loaded;
+            Loaded += SchemaWindow_Loaded;
         }
 
-        private void SettingsWindow_Loaded(object sender, RoutedEventArgs routedEventArgs)
+        private void SchemaWindow_Loaded(object sender, RoutedEventArgs routedEventArgs)
         {
             ParentMainWindow.MISchema.IsChecked = false;
             ParentMainWindow.MICsv.IsChecked = false;
@@ -73,10 +73,10 @@ namespace CsvToCrmWpf
                     // Special fields for Contacts: Account.company_vat_code, Account.name
                     if (module == "contacts")
                     {
-                        var specialProps1 = CreateSpecialSchemaFieldMapping("Account: Vat-code", "accounts", "company_vat_code");
-                        schemaAttributePropertiesMap.Add(specialProps1.Key, specialProps1.SchemaAttributeProperties);
-                        var specialProps2 = CreateSpecialSchemaFieldMapping("Account: Name", "accounts", "name");
-                        schemaAttributePropertiesMap.Add(specialProps2.Key, specialProps2.SchemaAttributeProperties);
+                        var accountVatCodeField = CreateSpecialSchemaFieldMapping("Account: Vat-code", "accounts", "company_vat_code");
+                        schemaAttributePropertiesMap.Add(accountVatCodeField.Key, accountVatCodeField.SchemaAttributeProperties);
+                        var accountNameField = CreateSpecialSchemaFieldMapping("Account: Name", "accounts", "name");
+                        schemaAttributePropertiesMap.Add(accountNameField.Key, accountNameField.SchemaAttributeProperties);
                     }
 
                     Config.SchemaAttributePropertiesMap = schemaAttributePropertiesMap;
