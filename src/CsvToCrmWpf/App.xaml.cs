@@ -60,7 +60,7 @@ namespace CsvToCrmWpf
             Properties.Settings.Default.Save();
 
             var columnData = new ColumnData();
-            columnData?.SaveJson(ColumnMapping, false);
+            columnData.SaveJson(ColumnMapping, false);
         }
 
         public void Load()

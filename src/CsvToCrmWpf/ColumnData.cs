@@ -32,8 +32,7 @@ namespace CsvToCrmWpf
 
         public string GetFileName(ColumnMapping columnMapping)
         {
-            var fileName = $"{columnMapping.Module}_{DateTime.Now:yyyyMMddHHmmss}.json";
-            return fileName;
+            return $"{columnMapping.Module}_{DateTime.Now:yyyyMMddHHmmss}.json";
         }
 
         public void SaveJson(ColumnMapping columnMapping, string fileNameWithPath)

@@ -293,8 +293,7 @@ namespace CsvToCrmWpf
             };
             var stringValue = HttpUtility.UrlEncode(value);
             var filter = Builders<CrmObject>.Filter.Eq(field, stringValue);
-            var results = ExtendedSearch<CrmObject>(searchQuery, filter);
-            return results;
+            return ExtendedSearch<CrmObject>(searchQuery, filter);
         }
 
         public CrmObject GetLowestCrmObjectByFieldFromModule(string field, string value, Module module, string sortOrder = "id")
@@ -307,8 +306,7 @@ namespace CsvToCrmWpf
             };
             var stringValue = HttpUtility.UrlEncode(value);
             var filter = Builders<CrmObject>.Filter.Eq(field, stringValue);
-            var results = ExtendedSearch<CrmObject>(searchQuery, filter);
-            return results.FirstOrDefault();
+            return ExtendedSearch<CrmObject>(searchQuery, filter).FirstOrDefault();
         }
 
         public class SchemaAttributeProperties

@@ -334,8 +334,7 @@ namespace CsvToCrmWpf
             customFieldLabels.Sort();
             returnValues.AddRange(customFieldLabels.ToArray());
             // add view values 
-            var nonEditableFieldLabels = new Dictionary<string, CrmRestManager.SchemaAttributeProperties>(Config
-                    .NonEditableSchemaAttributePropertiesMap)
+            var nonEditableFieldLabels = Config.NonEditableSchemaAttributePropertiesMap
                 .Select(kvp => kvp.Value.Label)
                 .ToList();
             nonEditableFieldLabels.Sort();
@@ -574,7 +573,7 @@ namespace CsvToCrmWpf
                     ColumnData.Column listColumn = new ColumnData.Column();
                     ColumnData.FieldData fieldData = new ColumnData.FieldData();
 
-                    var gridObject = GetGridObject($"{matrixRow[5]}", new TextBox());
+                    var gridObject = GetGridObject(matrixRow[5], new TextBox());
                     if (gridObject == null)
                         throw new NullReferenceException($"Could not find gridObject for field of row {eachIndex + 1}");
                     var crmField = (TextBox) gridObject;
@@ -584,7 +583,7 @@ namespace CsvToCrmWpf
 
                     if (!string.IsNullOrWhiteSpace(fieldData.FieldName))
                     {
-                        var fieldLabelObject = GetGridObject($"{matrixRow[2]}", new ComboBox());
+                        var fieldLabelObject = GetGridObject(matrixRow[2], new ComboBox());
                         if (fieldLabelObject == null)
                             throw new NullReferenceException($"Could not find gridObject for comboBox of row {eachIndex + 1}");
                         var fieldLabelBox = (ComboBox)fieldLabelObject;
@@ -595,7 +594,7 @@ namespace CsvToCrmWpf
                             : "";
                         configColumns.Add(crmField.Text);
 
-                        var keyCheckBoxObject = GetGridObject($"{matrixRow[3]}", new CheckBox());
+                        var keyCheckBoxObject = GetGridObject(matrixRow[3], new CheckBox());
                         if (keyCheckBoxObject == null)
                             throw new NullReferenceException("Could not find CheckBox object.");
                         var keyCheckBox = (CheckBox) keyCheckBoxObject;
@@ -611,7 +610,7 @@ namespace CsvToCrmWpf
                             fieldData.MatchingField = false;
                         }
 
-                        var typeLabelObject = GetGridObject($"{matrixRow[4]}", new Label());
+                        var typeLabelObject = GetGridObject(matrixRow[4], new Label());
                         if (typeLabelObject == null)
                             throw new NullReferenceException($"Could not find Label object for type of row {eachIndex + 1}");
                         Label typeLabel = (Label) typeLabelObject;
@@ -727,7 +726,7 @@ namespace CsvToCrmWpf
                 foreach (var row in MappingMatrix.Values)
                 {
                     // Headers are not used for processing, skip the first element 
-                    index = (byte) (index + 1); 
+                    index++;
                     var comboGridObject = GetGridObject($"ComboBox{index}", new ComboBox());
                     if (comboGridObject == null)
                         throw new NullReferenceException($"Could not find ComboBox object.");
@@ -747,7 +746,7 @@ namespace CsvToCrmWpf
                                 selectedSchemaName = entry.Key;
                         }
 
-                        var gridObject = GetGridObject<TextBox>($"CrmField{index}", new TextBox());
+                        var gridObject = GetGridObject($"CrmField{index}", new TextBox());
                         if (gridObject == null)
                             throw new NullReferenceException($"Could not find TextBox object.");
                         var crmTxtBox = (TextBox) gridObject;
@@ -769,7 +768,7 @@ namespace CsvToCrmWpf
                                 throw new Exception($"Could not get type for for field {selectedSchemaName}.");
                             }
 
-                            validValueIndices.Add((int) index);
+                            validValueIndices.Add(index);
                             // Check that one attribute is only mapped once
                             if (schemaNames.Contains(selectedSchemaName))
                             {
@@ -794,7 +793,7 @@ namespace CsvToCrmWpf
                                 throw new Exception($"Could not get type for for field {selectedSchemaName}.");
                             }
                             
-                            nonEditableValueIndices.Add((int) index);
+                            nonEditableValueIndices.Add(index);
                             // Check that one attribute is only mapped once
                             if (schemaNames.Contains(selectedSchemaName))
                             {
@@ -815,10 +814,10 @@ namespace CsvToCrmWpf
                         else
                         {
                             crmTxtBox.Background = new SolidColorBrush(Colors.LightPink); 
-                            errorValueIndices.Add((int) index);
+                            errorValueIndices.Add(index);
                         }
 
-                        var keyCheckGridObject = GetGridObject($"{row[3]}", new CheckBox());
+                        var keyCheckGridObject = GetGridObject(row[3], new CheckBox());
                         if (keyCheckGridObject == null) throw new NullReferenceException($"Could not find CheckBox object.");
                         CheckBox keyCheckButton = (CheckBox) keyCheckGridObject;
                         if (keyCheckButton == null)

@@ -344,7 +344,7 @@ namespace CsvToCrmWpf
                     var response = client.Execute(request);
                     if (!response.IsSuccessful)
                     {
-                        throw (new Exception($"Rest request failed for id {crmId} with Module Tool {moduleToolId}."));
+                        throw new Exception($"Rest request failed for id {crmId} with Module Tool {moduleToolId}.");
                     }
                 }
             }
@@ -853,9 +853,7 @@ namespace CsvToCrmWpf
             CurrentFileInfo.RowIndex = 0;
             CurrentFileInfo.ParseResult = ParseResult.Null;
             CurrentFileInfo.MalformedLines.Clear();
-            var fileInfo = new FileInfo(filename);
-            var fileSize = fileInfo.Length;
-            CurrentFileInfo.FileSize = fileSize;
+            CurrentFileInfo.FileSize = new FileInfo(filename).Length;
 
             /* We now have all the data, set basic info and go ahead with the data info for menu items */
             try

@@ -34,9 +34,7 @@ namespace CsvToCrmWpf
 
         private string AutoCorrect(string input)
         {
-            var output = input.ToLower().Trim();
-
-            return output;
+            return input.ToLower().Trim();
         }
 
         private void SchemaLoadButton_Click(object sender, RoutedEventArgs e)
